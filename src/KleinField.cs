@@ -72,9 +72,8 @@ public class KleinField : PartModule
 		Events["Deactivate"].guiActive = false;
 		Events["Activate"].guiActive = true;
 		Events["MSActivate"].guiActive = false;
-		// Stored entropy is cleared on shutdown, so the sphere's heating uses only the value built
-		// up before this call.
-		FieldEntropy = 0f;
+		// Stored entropy is kept on shutdown, so the expanding sphere heats from the value built up
+		// while the field ran.
 	}
 	[KSPField(guiName = "Field Status", guiActive = true)]
 	private string SS = "Deactivated";

@@ -1,0 +1,77 @@
+using KSP;
+using UnityEngine;
+using Xunit;
+
+public class FieldTests
+{
+	static Flight Staged()
+	{
+		var f = Flight.Build();
+		f.Stage();
+		Sim.Run(0.02f);
+		return f;
+	}
+	static double Charge(Flight f) => f.Battery.Resources["ElectricCharge"];
+	static Transform Model(Part p, string name) => p.FindModelTransform(name);
+
+	[Fact]
+	public void KleinFieldCoolsItsVesselForChargeAndShutsDownWithout()
+	{
+		var f = Staged();
+		f.Field.Actions["Toggle"].Invoke();
+		Sim.Run(0.1f);
+		Assert.Equal(0, f.Pod.temperature);
+		Assert.Equal(0, f.Battery.temperature);
+		// 12 m off, outside the Field Radius of 10.
+		Assert.Equal(300, f.Ramiel.temperature);
+		// Pod, battery and plates: 5 t covered, for 5 frames.
+		Assert.Equal(4000 - 5 * 5, Charge(f), 3);
+		Assert.Contains("Field Status: Field Activated", Flight.Menu(f.Field));
+
+		f.Battery.Resources["ElectricCharge"] = 1;
+		Sim.Run(0.02f);
+		Assert.False(f.Field.FieldActivated);
+		Assert.True(f.Field.Events["Activate"].guiActive);
+		f.Field.Actions["Toggle"].Invoke();
+		Assert.True(f.Field.FieldActivated);
+		f.Field.Actions["Toggle"].Invoke();
+		Assert.False(f.Field.FieldActivated);
+	}
+
+	[Fact]
+	public void KleinFieldModelsAreHiddenInTheEditor()
+	{
+		var f = Flight.Build();
+		HighLogic.LoadedSceneIsEditor = true;
+		Sim.Run(0.02f);
+		foreach (var name in new[] { "Field", "MS", "ES" })
+			Assert.False(Model(f.Klein, name).gameObject.activeInHierarchy);
+	}
+
+	[Fact]
+	public void MirrorRingCostsTenfoldAndItsSphereHeatsOtherVesselsByStoredEntropy()
+	{
+		var f = Staged();
+		f.Field.Events["Activate"].Invoke();
+		f.Field.Events["MSActivate"].Invoke();
+		Sim.Run(0.1f);
+		Assert.Equal(4000 - 5 * 50, Charge(f), 3);
+		// It touched the field: its 1 t is stored as 1e4 of entropy, beside the field part's 300 a frame.
+		Assert.False(f.Debris);
+
+		f.Field.Events["Deactivate"].Invoke();
+		var before = f.Station.temperature;
+		while (f.Station.temperature == before) Sim.Run(0.02f);
+		float distance = Vector3.Distance(f.Station.transform.position, f.Klein.transform.position);
+		Assert.InRange(f.Station.temperature - before, 100 * 11500 / distance - 1, 100 * 11500 / distance + 1);
+		float size = Model(f.Klein, "ES").localScale.x;
+		Assert.InRange(distance, (size - 1) * 10, size * 10);
+		Assert.Equal(300, f.Beacon.temperature);
+		f.Field.Events["Activate"].Invoke();
+		Assert.False(f.Field.FieldActivated);
+		Sim.Run(0.02f);
+		Assert.NotEqual(0, f.Station.rb.velocity.magnitude);
+		Sim.Run(4);
+		Assert.False(Model(f.Klein, "ES").gameObject.activeInHierarchy);
+	}
+}
