@@ -74,4 +74,53 @@ public class FieldTests
 		Sim.Run(4);
 		Assert.False(Model(f.Klein, "ES").gameObject.activeInHierarchy);
 	}
+
+	[Fact]
+	public void RamielFieldUpkeepSpinsAndSizesItAndSwitchesOffUnpaid()
+	{
+		var f = Flight.Build();
+		f.Beam.RamielRadius = 100;
+		f.Stage();
+		f.Beam.Actions["Toggle"].Invoke();
+		Sim.Run(0.1f);
+		Assert.Equal(4000 - 10 * 0.1, Charge(f), 3);
+		Assert.Equal(101, Model(f.Ramiel, "DSphere").localScale.x);
+		Assert.Equal(0, Model(f.Ramiel, "Core").localScale.x);
+		Assert.NotEqual(Vector3.forward, Model(f.Ramiel, "Rotator").forward);
+
+		f.Beam.Actions["Toggle"].Invoke();
+		Sim.Run(0.02f);
+		Assert.Equal(0, Model(f.Ramiel, "DSphere").localScale.x);
+		Assert.Equal(0, Model(f.Ramiel, "Rotator").localScale.x);
+		Assert.Equal(1, Model(f.Ramiel, "Core").localScale.x);
+
+		f.Beam.Events["RamielActivate"].Invoke();
+		f.Battery.Resources["ElectricCharge"] = 0.1;
+		Sim.Run(0.02f);
+		Assert.False(f.Beam.RamielActivated);
+		Assert.True(f.Beam.Events["RamielActivate"].guiActive);
+	}
+
+	[Fact]
+	public void RamielBeamHeatsOtherVesselsPartsInSightUntilTheyExplode()
+	{
+		var f = Staged();
+		f.Beam.Events["RamielActivate"].Invoke();
+		Sim.Run(0.04f);
+		Assert.True(f.Antenna.GetComponent<LineRenderer>().enabled);
+		Assert.Equal(5300, f.Antenna.temperature);
+		// Upkeep for two frames, a draw for each of the two parts in sight.
+		Assert.Equal(4000 - 0.4 - 2 * 10, Charge(f), 3);
+		// Hidden behind the antenna; and a part of its own vessel.
+		Assert.Equal(300, f.Station.temperature);
+		Assert.Equal(300, f.Pod.temperature);
+		Assert.Null(f.Pod.GetComponent<LineRenderer>());
+
+		Sim.Run(0.02f);
+		Assert.False(f.Antenna);
+		Assert.Equal(5300, f.Station.temperature);
+		f.Beacon.transform.position = new Vector3(0, 8, 600);
+		Sim.Run(0.02f);
+		Assert.Null(f.Beacon.GetComponent<LineRenderer>());
+	}
 }
