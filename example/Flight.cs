@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Flight
 {
-	public Vessel Carrier, Target, Probe, Drifter;
+	public Vessel Carrier, Target, Probe;
 	public Part Pod, Battery, Klein, Ramiel, Torpedo, Station, Antenna, Tank, Beacon, Debris;
 	public KleinField Field;
 	public RamielField Beam;
@@ -58,7 +58,7 @@ public class Flight
 		f.Hangar = hangar.AddComponent<DestructibleBuilding>();
 		// Drifts inside the Klein field's reach, out of the Ramiel part's sight behind the pod.
 		f.Debris = MakePart("Debris", 0, -13, 0, 1);
-		f.Drifter = MakeVessel(kerbin, f.Debris);
+		MakeVessel(kerbin, f.Debris);
 		f.Probe = MakeVessel(new CelestialBody(), MakePart("Probe", 0, 0, 1e6f, 1));
 		return f;
 	}

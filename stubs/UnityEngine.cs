@@ -261,7 +261,7 @@ namespace UnityEngine
 	{
 		public float startWidth, endWidth;
 		public bool useWorldSpace;
-		public Vector3[] positions = new Vector3[0];
+		Vector3[] positions = new Vector3[0];
 		public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
 		public void SetPosition(int index, Vector3 position) => positions[index] = position;
 	}
