@@ -20,6 +20,7 @@ void Step(string what, Action click, float seconds)
 void Say(string line) => Console.WriteLine("  " + line);
 string Temps(params Part[] parts) => string.Join(", ", parts.Select(p => $"{p.gameObject.name} {(p ? p.temperature.ToString("0") : "gone")}"));
 float Scale(Part p, string model) => p.FindModelTransform(model).localScale.x;
+void RamielModels() => Say($"sphere scale {Scale(f.Ramiel, "DSphere")}, rotator {Scale(f.Ramiel, "Rotator")}, core {Scale(f.Ramiel, "Core")}");
 
 Step("Stage", f.Stage, 0.1f);
 Say("Ramiel: " + Flight.Menu(f.Beam));
@@ -27,11 +28,11 @@ Say("Klein: " + Flight.Menu(f.Field));
 Say("Torpedo: " + Flight.Menu(f.Launcher) + "  " + Flight.Menu(f.Warhead));
 
 Step("Ramiel: Activate Ramiel", f.Beam.Events["RamielActivate"].Invoke, 0.1f);
-Say($"sphere scale {Scale(f.Ramiel, "DSphere")}, rotator {Scale(f.Ramiel, "Rotator")}, core {Scale(f.Ramiel, "Core")}");
+RamielModels();
 Say("beams on: " + string.Join(", ", others.Where(p => p && p.GetComponent<LineRenderer>()?.enabled == true).Select(p => p.gameObject.name)));
 Say("temperatures: " + Temps(others) + "; carrier " + Temps(f.Pod, f.Klein));
 Step("Ramiel: Deactivate Ramiel", f.Beam.Events["RamielDeactivate"].Invoke, 0.1f);
-Say($"sphere scale {Scale(f.Ramiel, "DSphere")}, rotator {Scale(f.Ramiel, "Rotator")}, core {Scale(f.Ramiel, "Core")}");
+RamielModels();
 Say("beams left: " + others.Count(p => p && p.GetComponent<LineRenderer>()));
 
 Step("Klein: Toggle Field (action group)", f.Field.Actions["Toggle"].Invoke, 1);
