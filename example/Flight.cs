@@ -44,6 +44,7 @@ public class Flight
 		f.Launcher = f.Torpedo.gameObject.AddComponent<ErosionTorpedo>();
 		f.Warhead = f.Torpedo.gameObject.AddComponent<CorrosionWarhead>();
 		Model(f.Torpedo.transform, "Ignitor").AddComponent<KSPParticleEmitter>();
+		Model(f.Torpedo.transform, "Trigger", 2);
 		f.Carrier = MakeVessel(kerbin, f.Pod, f.Battery, f.Klein, MakePart("PlateA", 3, -4, 0, 1), MakePart("PlateB", -3, -4, 0, 1), f.Ramiel, f.Torpedo);
 
 		// Seen from the Ramiel part, the antenna hides the station, and the station hides the tank.

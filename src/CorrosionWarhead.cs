@@ -27,6 +27,11 @@ public class CorrosionWarhead : PartModule
 			GameEvents.onPartDie.Remove(new EventData<Part>.OnEvent(PartDie));
 		}
 	}
+	// A part that goes without dying, as when its vessel is unloaded, leaves no handler behind.
+	void OnDestroy()
+	{
+		GameEvents.onPartDie.Remove(new EventData<Part>.OnEvent(PartDie));
+	}
 	public void Detonate()
 	{
 		GameObject CorrosionExplosion = GameDatabase.Instance.GetModel("KFC/parts/ErosionTorpedo/ErosionExplosion");

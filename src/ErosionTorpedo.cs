@@ -36,7 +36,7 @@ public class ErosionTorpedo : PartModule
 		// The target is whatever is currently selected in flight. It must orbit the same body as
 		// this vessel.
 		target = FlightGlobals.fetch.VesselTarget;
-		if (target.GetVessel() && target.GetVessel().mainBody == vessel.mainBody) 
+		if (target != null && target.GetVessel() && target.GetVessel().mainBody == vessel.mainBody) 
 		{
 			targetvessel = target.GetVessel();
 			IsLaunch = true;
@@ -72,6 +72,12 @@ public class ErosionTorpedo : PartModule
 		if (IsLaunch)
 		{
 			time += Time.fixedDeltaTime;
+			// If the target vessel no longer exists, the torpedo explodes instead of homing on
+			// nothing.
+			if (!targetvessel){
+				part.explode();
+				return;
+				}
 			Vector3 velocity = targetvessel.GetSrfVelocity();
 			// The aim point leads the target by one physics step of its surface velocity.
 			Vector3 FinalAimP = targetvessel.GetTransform().position + velocity * Time.fixedDeltaTime - vessel.GetTransform().position;
@@ -130,11 +136,6 @@ public class ErosionTorpedo : PartModule
 					Debug.Log("Got You Anyway");
 					if(part != null) part.explode();
 				}
-				// If the target vessel no longer exists, the torpedo explodes instead of homing on
-				// nothing.
-				if (!targetvessel){
-					part.explode();
-					}	
 			}
 		}
 	}
@@ -144,7 +145,7 @@ public class ErosionTorpedo : PartModule
 		{
 			if(!other.isTrigger){
 			Part thatPart = Part.FromGO(other.gameObject);
-			if (!part && thatPart && thatPart.vessel && thatPart.vessel != vessel && thatPart.vessel == targetvessel)
+			if (part && thatPart && thatPart.vessel && thatPart.vessel != vessel && thatPart.vessel == targetvessel)
 				{
 					if(thatPart.mass >= 5 || thatPart.vessel == targetvessel) part.explode();
 				}

@@ -119,15 +119,16 @@ public class RamielField : PartModule
 							Line.endWidth = (float)0.1;
 							Line.positionCount = 2;
 							// Both ends are projected ahead by one frame of velocity, so the line
-							// does not trail behind moving parts.
-							Line.SetPosition(0, hitPart.partTransform.position + hitPart.rb.velocity * Time.deltaTime);
+							// does not trail behind moving parts. A physicsless part has no
+							// rigidbody, and its end is not projected.
+							Line.SetPosition(0, hitPart.partTransform.position + (hitPart.rb ? hitPart.rb.velocity : Vector3.zero) * Time.deltaTime);
 							Line.SetPosition(1, part.partTransform.position + part.rb.velocity * Time.deltaTime);
 							Line.useWorldSpace = true;
 							// A new beam starts hidden and is shown only when the checks below
 							// pass.
 							Line.enabled = false;
 						}else{
-							Line.SetPosition(0, hitPart.partTransform.position + hitPart.rb.velocity * Time.deltaTime);
+							Line.SetPosition(0, hitPart.partTransform.position + (hitPart.rb ? hitPart.rb.velocity : Vector3.zero) * Time.deltaTime);
 							Line.SetPosition(1, part.partTransform.position + part.rb.velocity * Time.deltaTime);
 						}
 						if (RamielActivated && disabled <= RamielRadius && IsInsight(hitPart))
@@ -137,6 +138,8 @@ public class RamielField : PartModule
 							// Each frame of contact costs elcconsume in charge and adds temDamage
 							// degrees, whether or not the charge is available.
 							part.RequestResource("ElectricCharge", elcconsume);
+						}else{
+							Line.enabled = false;
 						}
 
 					}
@@ -156,8 +159,9 @@ public class RamielField : PartModule
 			LineRenderer Line = thatPart.gameObject.GetComponent<LineRenderer>();
 			if (Line != null)
 			{
-				// The beam is removed when the part leaves the trigger, so no stale line stays
-				// attached to it.
+				// The beam and its material are removed when the part leaves the trigger, so no
+				// stale line stays attached to it.
+				Destroy(Line.material);
 				Destroy(Line);
 			}
 		}

@@ -84,7 +84,7 @@ namespace KSP
 		public void force_activate() => activated = true;
 		public void explode()
 		{
-			if (!this) return;
+			if (!this || Sim.dying.Contains(gameObject)) return;
 			GameEvents.onPartDie.Fire(this);
 			vessel?.Parts.Remove(this);
 			Destroy(gameObject);

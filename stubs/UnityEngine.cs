@@ -21,7 +21,9 @@ namespace UnityEngine
 			clone.transform.rotation = rotation;
 			return clone;
 		}
-		public static void Destroy(Object o)
+		// As in Unity, the object goes at the end of the frame, and its transform with it.
+		public static void Destroy(Object o) => Sim.dying.Add(o);
+		internal static void DestroyNow(Object o)
 		{
 			o.destroyed = true;
 			if (o is Component c) c.gameObject.components.Remove(c);
@@ -29,7 +31,7 @@ namespace UnityEngine
 			{
 				GameObject.scene.Remove(g);
 				g.components.ForEach(x => x.destroyed = true);
-				g.transform.children.ToList().ForEach(t => Destroy(t.gameObject));
+				g.transform.children.ToList().ForEach(t => DestroyNow(t.gameObject));
 			}
 		}
 		public static T FindObjectOfType<T>() => Sim.Components<T>().FirstOrDefault();
@@ -83,7 +85,7 @@ namespace UnityEngine
 	public class Component : Object
 	{
 		public GameObject gameObject;
-		public Transform transform => gameObject.transform;
+		public Transform transform => destroyed ? throw new NullReferenceException() : gameObject.transform;
 		public T GetComponent<T>() => gameObject.GetComponent<T>();
 		public T GetComponentInParent<T>() where T : class => gameObject.GetComponentInParent<T>();
 	}
@@ -270,12 +272,14 @@ namespace UnityEngine
 	public static class Sim
 	{
 		static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
+		internal static List<Object> dying = new List<Object>();
 
 		/// <summary>Begins again from an empty scene, at time 0, with the game's globals cleared.</summary>
 		public static void Reset()
 		{
 			GameObject.scene.Clear();
 			touching.Clear();
+			dying.Clear();
 			Time.time = 0;
 			Random.r = new System.Random(0);
 			KSP.FlightGlobals.fetch = new KSP.FlightGlobals();
@@ -304,6 +308,8 @@ namespace UnityEngine
 				}
 				Triggers();
 				Components<MonoBehaviour>().ForEach(b => Send(b, "Update"));
+				dying.ToList().ForEach(Object.DestroyNow);
+				dying.Clear();
 				Time.time += Time.deltaTime;
 			}
 		}

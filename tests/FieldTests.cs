@@ -105,6 +105,8 @@ public class FieldTests
 	public void RamielBeamHeatsOtherVesselsPartsInSightUntilTheyExplode()
 	{
 		var f = Staged();
+		// A physicsless part has no rigidbody of its own.
+		Object.Destroy(f.Antenna.rb);
 		f.Beam.Events["RamielActivate"].Invoke();
 		Sim.Run(0.04f);
 		Assert.True(f.Antenna.GetComponent<LineRenderer>().enabled);
@@ -118,6 +120,7 @@ public class FieldTests
 
 		Sim.Run(0.02f);
 		Assert.False(f.Antenna);
+		Sim.Run(0.02f);
 		Assert.Equal(5300, f.Station.temperature);
 		f.Beacon.transform.position = new Vector3(0, 8, 600);
 		Sim.Run(0.02f);

@@ -10,6 +10,14 @@ using Xunit;
 public class TorpedoTests
 {
 	static CorrosionWarhead.CorrosionFX Blast() => UnityEngine.Object.FindObjectOfType<CorrosionWarhead.CorrosionFX>();
+	static Flight Launched()
+	{
+		var f = Flight.Build();
+		Sim.Run(0.02f);
+		FlightGlobals.fetch.VesselTarget = f.Target;
+		f.Launcher.Events["LaunchTorpedo"].Invoke();
+		return f;
+	}
 
 	[Fact]
 	public void LaunchDecouplesOnlyAtATargetOnTheSameBody()
@@ -28,23 +36,32 @@ public class TorpedoTests
 		Assert.NotSame(f.Carrier, f.Torpedo.vessel);
 		Assert.DoesNotContain(f.Torpedo, f.Carrier.Parts);
 		Assert.Contains(f.Torpedo.vessel, FlightGlobals.Vessels);
+		// Touching a part of the target sets it off.
+		f.Beacon.transform.position = f.Torpedo.transform.position + Vector3.forward * 2;
+		Sim.Run(0.02f);
+		Assert.False(f.Torpedo);
 	}
 
 	[Fact]
 	public void TorpedoHomesAtThePressureSpeedAndStrikesWithItsWarhead()
 	{
-		var f = Flight.Build();
-		Sim.Run(0.02f);
-		FlightGlobals.fetch.VesselTarget = f.Target;
-		f.Launcher.Events["LaunchTorpedo"].Invoke();
+		var f = Launched();
 		Sim.Run(1.1f);
 		var v = f.Torpedo.vessel;
 		// VacV 3000 halved at Kerbin's 101.325 kPa.
 		Assert.Equal(1500, v.srf_velocity.magnitude, 1);
 		Assert.True(Vector3.Distance(v.transform.up, (f.Station.transform.position - v.transform.position).normalized) < 0.01f);
+		var station = f.Station.transform.position;
 		Sim.Run(0.2f);
 		Assert.False(f.Torpedo);
-		Assert.True(Vector3.Distance(Blast().transform.position, f.Station.transform.position) < 5);
+		Assert.True(Vector3.Distance(Blast().transform.position, station) < 5);
+
+		// A target destroyed on the way leaves nothing to home on: the torpedo explodes.
+		f = Launched();
+		Sim.Run(0.1f);
+		f.Station.explode();
+		Sim.Run(0.04f);
+		Assert.False(f.Torpedo);
 	}
 
 	[Fact]
