@@ -37,7 +37,7 @@ public class CorrosionWarhead : PartModule
 		GameObject CorrosionExplosion = GameDatabase.Instance.GetModel("KFC/parts/ErosionTorpedo/ErosionExplosion");
 		// The blast is placed at the vessel's position and becomes its own object, so it outlives
 		// the dying part.
-		GameObject CorrosionFX = (GameObject)MonoBehaviour.Instantiate(CorrosionExplosion, vessel.transform.position, vessel.transform.rotation);
+		GameObject CorrosionFX = MonoBehaviour.Instantiate(CorrosionExplosion, vessel.transform.position, vessel.transform.rotation);
 		CorrosionFX.SetActive(true);
 		// The radius has to be set before Start runs on the next frame, because Start sizes the
 		// trigger from it.
@@ -101,7 +101,7 @@ public class CorrosionWarhead : PartModule
 			if (thatPart != null)
 			{
 				thatPart.Unpack();
-				Vector3 dist = Shell.transform.position - thatPart.transform.position;
+				Vector3 dist = Shell.position - thatPart.transform.position;
 				thatPart.temperature = thatPart.maxTemp + 500f;
 				if (dist.magnitude < 1f)
 				{

@@ -88,7 +88,7 @@ public class KleinField : PartModule
 		KFTransform = part.FindModelTransform("KF");
 		ESTransform = part.FindModelTransform("ES");
 		EsPETransform = part.FindModelTransform("EsPE");
-		emt = (object)EsPETransform.gameObject.GetComponent("KSPParticleEmitter") as KSPParticleEmitter;
+		emt = EsPETransform.gameObject.GetComponent<KSPParticleEmitter>();
 		FieldCollider = FieldTransform.gameObject.GetComponent<SphereCollider>();
 		ESCollider = ESTransform.gameObject.GetComponent<SphereCollider>();
 		if (HighLogic.LoadedSceneIsEditor)
@@ -134,7 +134,7 @@ public class KleinField : PartModule
 			float EnergyEx = part.RequestResource("ElectricCharge", CCount * EnergyEff);
 			// If less charge is received than was requested, the field shuts itself down.
 			if(EnergyEx < CCount* EnergyEff) Deactivate();
-			FieldEntropy += (float)(part.temperature);
+			FieldEntropy += (float)part.temperature;
 			if(!MSActivated) FieldEntropy -= Entropyradiat;
 			// For example, with BaseEntropy 2e10 and 3 t covered, the result is 2e10 + 3 × 2e10 =
 			// 8e10.

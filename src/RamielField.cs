@@ -88,7 +88,7 @@ public class RamielField : PartModule
 	void OnTriggerStay(Collider other)
 	{
 		{
-			Part thatPart = ((Collider)other).gameObject.GetComponentInParent<Part>();
+			Part thatPart = other.gameObject.GetComponentInParent<Part>();
 			if (thatPart && thatPart.vessel && thatPart.vessel != vessel)
 			{
 				RaycastHit hit;
@@ -107,7 +107,7 @@ public class RamielField : PartModule
 						Debug.Log(disabled);
 						if (Line == null)
 						{
-							Line = (LineRenderer)Part.FromGO(hitPart.gameObject).gameObject.AddComponent(typeof(LineRenderer));
+							Line = hitPart.gameObject.AddComponent<LineRenderer>();
 							Color color = Color.red;
 							color.a = (color.a/2);
 							Line.material = new Material(Shader.Find("KSP/Particles/Alpha Blended"));
@@ -115,8 +115,8 @@ public class RamielField : PartModule
 							Line.material.mainTexture = GameDatabase.Instance.GetTexture("BDArmory/Textures/laser", false);
 							Line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 							Line.receiveShadows = false;
-							Line.startWidth = (float)0.1;
-							Line.endWidth = (float)0.1;
+							Line.startWidth = 0.1f;
+							Line.endWidth = 0.1f;
 							Line.positionCount = 2;
 							// Both ends are projected ahead by one frame of velocity, so the line
 							// does not trail behind moving parts. A physicsless part has no
@@ -153,7 +153,7 @@ public class RamielField : PartModule
 	}
 	void OnTriggerExit(Collider ExitObject)
 	{
-		Part thatPart = ((Collider)ExitObject).gameObject.GetComponentInParent<Part>();
+		Part thatPart = ExitObject.gameObject.GetComponentInParent<Part>();
 		if (thatPart && thatPart.vessel && thatPart.vessel != vessel)
 		{
 			LineRenderer Line = thatPart.gameObject.GetComponent<LineRenderer>();

@@ -14,12 +14,12 @@ namespace UnityEngine
 		internal bool destroyed;
 		public static implicit operator bool(Object o) => o != null && !o.destroyed;
 		internal Object Copy() => (Object)MemberwiseClone();
-		public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
+		public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
 		{
-			var clone = ((GameObject)original).Clone(null);
+			var clone = (original as GameObject).Clone(null);
 			clone.transform.position = position;
 			clone.transform.rotation = rotation;
-			return clone;
+			return clone as T;
 		}
 		// As in Unity, the object goes at the end of the frame, and its transform with it.
 		public static void Destroy(Object o) => Sim.dying.Add(o);
@@ -52,16 +52,13 @@ namespace UnityEngine
 		}
 		public bool activeInHierarchy => activeSelf && (!transform.parent || transform.parent.gameObject.activeInHierarchy);
 		public void SetActive(bool value) => activeSelf = value;
-		public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-		public Component AddComponent(Type type)
+		public T AddComponent<T>() where T : Component, new()
 		{
-			var c = (Component)Activator.CreateInstance(type);
-			c.gameObject = this;
+			var c = new T { gameObject = this };
 			components.Add(c);
 			return c;
 		}
 		public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-		public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type);
 		public T GetComponentInParent<T>() where T : class => GetComponent<T>() ?? transform.parent?.gameObject.GetComponentInParent<T>();
 		internal GameObject Clone(Transform parent)
 		{
