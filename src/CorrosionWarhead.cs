@@ -37,11 +37,11 @@ public class CorrosionWarhead : PartModule
 		GameObject CorrosionExplosion = GameDatabase.Instance.GetModel("KFC/parts/ErosionTorpedo/ErosionExplosion");
 		// The blast is placed at the vessel's position and becomes its own object, so it outlives
 		// the dying part.
-		GameObject CorrosionFX = MonoBehaviour.Instantiate(CorrosionExplosion, vessel.transform.position, vessel.transform.rotation);
-		CorrosionFX.SetActive(true);
+		GameObject CorrosionFXObject = MonoBehaviour.Instantiate(CorrosionExplosion, vessel.transform.position, vessel.transform.rotation);
+		CorrosionFXObject.SetActive(true);
 		// The radius has to be set before Start runs on the next frame, because Start sizes the
 		// trigger from it.
-		CorrosionFX FXController = CorrosionFX.AddComponent<CorrosionFX>();
+		CorrosionFX FXController = CorrosionFXObject.AddComponent<CorrosionFX>();
 		FXController.Radius = TorpedoRadius;
 	}
 	public class CorrosionFX : MonoBehaviour
@@ -131,14 +131,14 @@ public class CorrosionWarhead : PartModule
 			{
 				// Anything that is not a part is checked for a building, and intact buildings are
 				// demolished.
-				DestructibleBuilding thatPart2 = null;
+				DestructibleBuilding building = null;
 				try{
-					thatPart2 = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
+					building = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
 				}catch(NullReferenceException){
 					return;
 				}
-				if (thatPart2 != null && thatPart2.IsIntact){
-					thatPart2.Demolish();
+				if (building != null && building.IsIntact){
+					building.Demolish();
 				}
 			}
 		}

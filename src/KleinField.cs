@@ -76,7 +76,7 @@ public class KleinField : PartModule
 		// while the field ran.
 	}
 	[KSPField(guiName = "Field Status", guiActive = true)]
-	private string SS = "Deactivated";
+	private string FieldStatus = "Deactivated";
 
 	[KSPField(guiActive = true, guiActiveEditor = true, guiName = "Field Radius", isPersistant = true), UI_FloatRange(minValue = 5f, maxValue = 50f, stepIncrement = 5)]
 	public float FieldRadius = 10f;
@@ -104,8 +104,8 @@ public class KleinField : PartModule
 	{
 		if (FieldActivated)
 		{
-			float CCount = 0f; 
-			SS = "Field Activated";
+			float CooledMass = 0f; 
+			FieldStatus = "Field Activated";
 			FieldTransform.gameObject.SetActive(true);
 			// The model scale is the radius divided by 10, so a FieldRadius of 10 gives scale 1.
 			FieldTransform.gameObject.transform.localScale = Vector3.one * FieldRadius / 10f;
@@ -114,9 +114,9 @@ public class KleinField : PartModule
 				float distance = Vector3.Distance(thatPart.transform.position, transform.position);
 				if (distance <= FieldRadius  && thatPart != part)
 				{
-					// CCount sums the mass of every cooled part and sets the electricity cost for
-					// this frame.
-					thatPart.temperature = 0.0; CCount += thatPart.mass;
+					// CooledMass sums the mass of every cooled part and sets the electricity cost
+					// for this frame.
+					thatPart.temperature = 0.0; CooledMass += thatPart.mass;
 				}
 			}
 			if (MSActivated)
@@ -126,21 +126,21 @@ public class KleinField : PartModule
 				MSTransform.gameObject.SetActive(true);
 				// With the mirror ring on, the cost is ten times higher, and the radiation loss
 				// applied below is skipped.
-				CCount *= 10f;
+				CooledMass *= 10f;
 			}else{
 				KFTransform.gameObject.SetActive(true);
 				MSTransform.gameObject.SetActive(false);
 			}
-			float EnergyEx = part.RequestResource("ElectricCharge", CCount * EnergyEff);
+			float EnergyEx = part.RequestResource("ElectricCharge", CooledMass * EnergyEff);
 			// If less charge is received than was requested, the field shuts itself down.
-			if(EnergyEx < CCount* EnergyEff) Deactivate();
+			if(EnergyEx < CooledMass* EnergyEff) Deactivate();
 			FieldEntropy += (float)part.temperature;
 			if(!MSActivated) FieldEntropy -= Entropyradiat;
 			// For example, with BaseEntropy 2e10 and 3 t covered, the result is 2e10 + 3 × 2e10 =
 			// 8e10.
-			MaxEntropy = BaseEntropy + CCount * BaseEntropy;
+			MaxEntropy = BaseEntropy + CooledMass * BaseEntropy;
 		}else{
-			SS = "Field Deactivated";
+			FieldStatus = "Field Deactivated";
 			FieldTransform.gameObject.SetActive(false);
 			FieldTransform.gameObject.transform.localScale = Vector3.zero;
 		}
@@ -168,12 +168,12 @@ public class KleinField : PartModule
 						// and shaken.
 						if(distance <= ESsize * 10f)
 						{
-							float hoo = FieldEntropy / distance;
+							float heatFactor = FieldEntropy / distance;
 							// The factor is clamped to at least 1, so even zero or negative
 							// entropy still adds 100 degrees per frame.
-							if(hoo < 1) { hoo = 1; }
-							thatPart.temperature += 100f * hoo;
-							thatPart.AddForce(new Vector3(UnityEngine.Random.Range(-100f * hoo, 100f * hoo), UnityEngine.Random.Range(-100f * hoo, 100f * hoo), UnityEngine.Random.Range(-100f * hoo, 100f * hoo)));
+							if(heatFactor < 1) { heatFactor = 1; }
+							thatPart.temperature += 100f * heatFactor;
+							thatPart.AddForce(new Vector3(UnityEngine.Random.Range(-100f * heatFactor, 100f * heatFactor), UnityEngine.Random.Range(-100f * heatFactor, 100f * heatFactor), UnityEngine.Random.Range(-100f * heatFactor, 100f * heatFactor)));
 						}
 					}
 			}
@@ -187,7 +187,7 @@ public class KleinField : PartModule
 			if (thatPart != null && thatPart.vessel != vessel)
 			{thatPart.explode(); FieldEntropy += thatPart.mass * 10f * 1000f;}
 			try{
-				DestructibleBuilding thatPart2 = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
+				DestructibleBuilding building = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
 			}catch(NullReferenceException){}
 		}
 	}

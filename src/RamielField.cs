@@ -103,8 +103,8 @@ public class RamielField : PartModule
 						// A LineRenderer is stored on the target part itself, so each target gets
 						// one beam that is reused from frame to frame.
 						LineRenderer Line = hitPart.gameObject.GetComponent<LineRenderer>();
-						float disabled = Vector3.Distance(hitPart.partTransform.position, part.partTransform.position);
-						Debug.Log(disabled);
+						float distance = Vector3.Distance(hitPart.partTransform.position, part.partTransform.position);
+						Debug.Log(distance);
 						if (Line == null)
 						{
 							Line = hitPart.gameObject.AddComponent<LineRenderer>();
@@ -131,7 +131,7 @@ public class RamielField : PartModule
 							Line.SetPosition(0, hitPart.partTransform.position + (hitPart.rb ? hitPart.rb.velocity : Vector3.zero) * Time.deltaTime);
 							Line.SetPosition(1, part.partTransform.position + part.rb.velocity * Time.deltaTime);
 						}
-						if (RamielActivated && disabled <= RamielRadius && IsInsight(hitPart))
+						if (RamielActivated && distance <= RamielRadius && IsInsight(hitPart))
 						{
 							Line.enabled = true;
 							hitPart.temperature += temDamage;
@@ -145,9 +145,9 @@ public class RamielField : PartModule
 					}
 				}
 			}
-			DestructibleBuilding thatPart2 = null;
+			DestructibleBuilding building = null;
 			try{
-				thatPart2 = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
+				building = other.gameObject.GetComponentUpwards<DestructibleBuilding>();
 			}catch(NullReferenceException){}
 		}
 	}
@@ -167,17 +167,17 @@ public class RamielField : PartModule
 		}
 	}
 	/// <summary>
-	/// Returns true only if the first part hit along the straight line to IRpart's origin is IRpart
-	/// itself.
+	/// Returns true only if the first part hit along the straight line to targetPart's origin is
+	/// targetPart itself.
 	/// </summary>
-	private bool IsInsight(Part IRpart)
+	private bool IsInsight(Part targetPart)
 	{
-		Ray ray = new Ray(part.transform.position, IRpart.transform.position - part.transform.position);
+		Ray ray = new Ray(part.transform.position, targetPart.transform.position - part.transform.position);
 		RaycastHit hit;
-		if (Physics.Raycast(ray, out hit, Vector3.Magnitude(part.transform.position - IRpart.transform.position), 557057))
+		if (Physics.Raycast(ray, out hit, Vector3.Magnitude(part.transform.position - targetPart.transform.position), 557057))
 		{
 			Part hitPart = hit.collider.GetComponentInParent<Part>();
-			if (hitPart == IRpart)
+			if (hitPart == targetPart)
 			{
 				return true;
 			}
